@@ -268,7 +268,7 @@ internal static class InstallPolicy {
         var result = new List<object>(); if (plan.Marker != null) result.AddRange(A(plan.Marker, "shortcuts"));
         if (!noShortcuts) {
             var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "2A Ledger"); Directory.CreateDirectory(folder);
-            Type t = Type.GetTypeFromProgID("WScript.Shell"); var shell = Activator.CreateInstance(t); result.Clear();
+            var shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell"); result.Clear();
             foreach (var name in new[] { "2A Ledger", "Uninstall 2A Ledger" }) {
                 // The name ends with the first 8 characters of the id, so separate copies get
                 // distinct names: id "3f2a9c1e-..." gives "... - 3f2a9c1e.lnk".
@@ -327,7 +327,7 @@ internal static class InstallPolicy {
             var f = D(o);
             var p = S(f, "path"); var shortcutTarget = S(f, "target");
             if (File.Exists(p)) {
-                var shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")); var link = Com(shell, "CreateShortcut", BindingFlags.InvokeMethod, p);
+                var shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell"); var link = Com(shell, "CreateShortcut", BindingFlags.InvokeMethod, p);
                 // A recorded shortcut is deleted only if it still points at the target recorded
                 // for it.
                 if (Eq(Convert.ToString(Com(link, "TargetPath", BindingFlags.GetProperty)), shortcutTarget)) File.Delete(p);
