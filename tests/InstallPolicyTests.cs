@@ -32,7 +32,8 @@ public class InstallPolicyTests : IDisposable {
 
     static string Hash(string text) { using (var h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant(); }
     void WritePayload(string target) { foreach (var p in Payload) { var path = Path.Combine(Folder(target), p.Key); Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllText(path, p.Value); } }
-    string Key(string name) { var path = Path.Combine(Home, ".mono/registry/CurrentUser", name.ToLowerInvariant().Replace('\\', '/'), "values.xml"); return File.Exists(path) ? File.ReadAllText(path) : null; }
+    string KeyFile(string name) { return Path.Combine(Home, ".mono/registry/CurrentUser", name.ToLowerInvariant().Replace('\\', '/'), "values.xml"); }
+    string Key(string name) { return File.Exists(KeyFile(name)) ? File.ReadAllText(KeyFile(name)) : null; }
     // Windows stores C:\Apps\Ledger where Mono stores <working folder>/C:\Apps\Ledger; a later run
     // canonicalizes the value again, so it is put back in drive form first.
     void DriveFormMarker() { File.WriteAllText(Marker, Regex.Replace(File.ReadAllText(Marker), "\"root\":\"[^\"]*\"", "\"root\":\"C:\\\\Apps\\\\Ledger\"")); }
@@ -143,7 +144,7 @@ public class InstallPolicyTests : IDisposable {
     [Fact]
     public void InspectRecognizesOwnedEarlierInstall() {
         WritePayload(Target); Ok(Run("Register", Target, "-NoShortcuts")); DriveFormMarker();
-        var primary = Path.Combine(Home, ".mono/registry/CurrentUser/software/solbetix llc/2a ledger/values.xml"); File.WriteAllText(primary, File.ReadAllText(primary).Replace(work + "/" + Target, Target));
+        var primary = KeyFile(@"Software\SolbeTix LLC\2A Ledger"); File.WriteAllText(primary, File.ReadAllText(primary).Replace(work + "/" + Target, Target));
         var a = Run("Inspect", Target); Ok(a); Assert.Equal("1", a.Keys["ExistingOwned"]); Assert.StartsWith("Verified owned application", a.Keys["Reason"]);
     }
 }
